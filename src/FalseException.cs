@@ -1,0 +1,11 @@
+using System;
+
+namespace AexReader
+{
+    class FalseException : Exception
+    {
+        public FalseException()
+        {
+        }
+    }
+}
