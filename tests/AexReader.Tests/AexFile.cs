@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace AexReader.Tests
+{
+    // Writes a small AEX archive in the layout that AexProcessor reads (little-endian).
+    public class AexImage
+    {
+        public string Name;
+        public byte[] Data;
+        public bool Zipped;
+        public byte[][] Thumbnails = new byte[3][]; // small, medium, large; null for none
+    }
+
+    public static class AexFile
+    {
+        static readonly Guid Aex200 = new Guid("ff33554e-4045-4099-82a8-ddf3a5fe75f8");
+        static readonly Guid Aex201 = new Guid("dcd6d58e-d2d8-499a-acdc-ca98eb34b9c1");
+
+        public static string Write(string path, bool aex200, params AexImage[] images)
+        {
+            int headerSize = aex200 ? 52 : 48, recordSize = aex200 ? 528 : 532;
+            var body = new MemoryStream();
+            var w = new BinaryWriter(body);
+            var offsets = new uint[images.Length, 4];
+            uint thumbCount = 0;
+            uint Here() => (uint)(headerSize + images.Length * recordSize + body.Length);
+            for (int i = 0; i < images.Length; i++)
+            {
+                for (int t = 0; t < 3; t++)
+                {
+                    byte[] thumb = images[i].Thumbnails[t];
+                    if (thumb == null)
+                        continue;
+                    offsets[i, t] = Here();
+                    thumbCount++;
+                    w.Write((uint)thumb.Length + 20); w.Write((uint)(i + 1)); w.Write(1); w.Write(0); w.Write(t); w.Write(thumb);
+                }
+                byte[] payload = images[i].Data;
+                if (images[i].Zipped)
+                {
+                    var zipped = new MemoryStream();
+                    using (var z = new ZLibStream(zipped, CompressionLevel.Optimal))
+                        z.Write(payload);
+                    payload = zipped.ToArray();
+                }
+                offsets[i, 3] = Here();
+                w.Write((uint)payload.Length + 12); w.Write(1); w.Write(images[i].Zipped ? 1 : 0); w.Write(images[i].Data.Length); w.Write(payload);
+            }
+
+            var file = new BinaryWriter(File.Create(path));
+            if (aex200)
+                file.Write(0);
+            file.Write((aex200 ? Aex200 : Aex201).ToByteArray());
+            uint tableStart = (uint)headerSize;
+            file.Write((uint)(headerSize + images.Length * recordSize + body.Length));
+            file.Write((uint)images.Length);
+            file.Write(tableStart + (uint)(images.Length * recordSize));
+            file.Write(offsets.Length > 0 ? offsets[0, 3] : 0u);
+            file.Write((uint)images.Length); file.Write(tableStart);
+            file.Write(thumbCount); file.Write(tableStart + (uint)(images.Length * recordSize));
+            for (int i = 0; i < images.Length; i++)
+            {
+                file.Write((uint)(i + 1));
+                file.Write(Fixed(images[i].Name, 512));
+                file.Write(offsets[i, 0]); file.Write(offsets[i, 1]); file.Write(offsets[i, 3]);
+                if (!aex200)
+                    file.Write(offsets[i, 2]);
+            }
+            file.Write(body.ToArray());
+            file.Close();
+            return path;
+        }
+
+        // A UTF-16 string in a zero-padded field of the given byte count.
+        public static byte[] Fixed(string text, int bytes)
+        {
+            var field = new byte[bytes];
+            Encoding.Unicode.GetBytes(text, 0, text.Length, field, 0);
+            return field;
+        }
+    }
+}
