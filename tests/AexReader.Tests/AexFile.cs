@@ -21,12 +21,12 @@ namespace AexReader.Tests
 
         public static string Write(string path, bool aex200, params AexImage[] images)
         {
-            int headerSize = aex200 ? 52 : 48, recordSize = aex200 ? 528 : 532;
+            uint tableStart = aex200 ? 52u : 48u, bodyStart = tableStart + (uint)images.Length * (aex200 ? 528u : 532u);
             var body = new MemoryStream();
             var w = new BinaryWriter(body);
             var offsets = new uint[images.Length, 4];
             uint thumbCount = 0;
-            uint Here() => (uint)(headerSize + images.Length * recordSize + body.Length);
+            uint Here() => bodyStart + (uint)body.Length;
             for (int i = 0; i < images.Length; i++)
             {
                 for (int t = 0; t < 3; t++)
@@ -54,13 +54,12 @@ namespace AexReader.Tests
             if (aex200)
                 file.Write(0);
             file.Write((aex200 ? Aex200 : Aex201).ToByteArray());
-            uint tableStart = (uint)headerSize;
-            file.Write((uint)(headerSize + images.Length * recordSize + body.Length));
+            file.Write(Here());
             file.Write((uint)images.Length);
-            file.Write(tableStart + (uint)(images.Length * recordSize));
-            file.Write(offsets.Length > 0 ? offsets[0, 3] : 0u);
+            file.Write(bodyStart);
+            file.Write(offsets[0, 3]);
             file.Write((uint)images.Length); file.Write(tableStart);
-            file.Write(thumbCount); file.Write(tableStart + (uint)(images.Length * recordSize));
+            file.Write(thumbCount); file.Write(bodyStart);
             for (int i = 0; i < images.Length; i++)
             {
                 file.Write((uint)(i + 1));
