@@ -10,8 +10,8 @@ namespace AexReader.Tests
 {
     public class AexProcessorTests : IDisposable
     {
-        static readonly byte[] Sunset = Encoding.ASCII.GetBytes("BM sunset pixels");
-        static readonly byte[] Moon = Encoding.ASCII.GetBytes("PNG moon pixels, moon pixels, moon pixels");
+        static readonly byte[] Sunset = B("BM sunset pixels");
+        static readonly byte[] Moon = B("PNG moon pixels, moon pixels, moon pixels");
         readonly string _dir = Directory.CreateTempSubdirectory("aex").FullName;
 
         static byte[] B(string text) => Encoding.ASCII.GetBytes(text);
