@@ -11,9 +11,17 @@ namespace AexReader
     {
         private AexProcessor(string path)
         {
-            if (Open(path) == false)
+            try
             {
-                throw new Exception();
+                if (Open(path) == false)
+                {
+                    throw new Exception();
+                }
+            }
+            catch
+            {
+                this.Cleanup();
+                throw;
             }
         }
 

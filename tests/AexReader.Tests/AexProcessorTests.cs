@@ -160,6 +160,7 @@ namespace AexReader.Tests
             string unknown = Path.Combine(_dir, "unknown.aex");
             File.WriteAllBytes(unknown, new byte[64]);
             Assert.ThrowsAny<Exception>(() => AexProcessor.GetImageCount(unknown));
+            File.Open(unknown, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose(); // the refused archive was closed
 
             string path = Archive(aex200: true);
             Assert.Equal(new[] { "sunset", "moon" }, AexProcessor.GetImageNameList(path));
