@@ -515,7 +515,7 @@ namespace AexReader
         //index begins at 1
         private ImageNameRecordAEX2 ReadImageRecord(int index)
         {
-            if ((index < 0) || (index > _header.m_nImageCount))
+            if ((index < 1) || (index > _header.m_nImageCount))
             {
                 throw new Exception();
             }
