@@ -602,7 +602,7 @@ namespace AexReader
                 throw new Exception();
             }
             var tempString = System.Text.Encoding.Unicode.GetString(readbytes);
-            tempString = tempString.Substring(0, tempString.IndexOf('\0'));
+            tempString = tempString.Split('\0')[0]; // a text that fills its field has no terminating null
 
             return tempString;
         }

@@ -117,12 +117,12 @@ namespace AexReader.Tests
             record.Write(BitConverter.GetBytes(1234));
             record.Write(AexFile.Fixed("notes.txt", 128));
             record.Write(AexFile.Fixed(@"\docs\notes", 512));
-            record.Write(AexFile.Fixed("text", 16));
+            record.Write(AexFile.Fixed("markdown", 16)); // fills its field, with no terminating null
             record.Write(AexFile.Fixed("Notes", 32));
             string path = AexFile.Write(Path.Combine(_dir, "c.aex"), false, new AexImage { Name = @"docs\notes.txt", Data = record.ToArray() });
 
             var ctd = AexProcessor.GetContenttextData(path, 1);
-            Assert.Equal((1234, "notes.txt", @"docs\notes", "text", "Notes"), (ctd.size, ctd.fileName, ctd.path, ctd.type, ctd.lable));
+            Assert.Equal((1234, "notes.txt", @"docs\notes", "markdown", "Notes"), (ctd.size, ctd.fileName, ctd.path, ctd.type, ctd.lable));
         }
 
         [Fact]
