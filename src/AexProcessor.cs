@@ -124,7 +124,7 @@ namespace AexReader
                 for (int i = 1; i <= aep.GetImageCount(); ++i)
                 {
                     bool isZipped = false;
-                    var thumbBytes = aep.GetThumbnailData(i, (int)THUMB_INDEX.TI_LARGE);
+                    var thumbBytes = aep.GetThumbnailData(i, (int)THUMB_INDEX.TI_LARGE, out isZipped);
 
                     dumpMethod(aep.GetImageNameWithExtension(i), isZipped, thumbBytes);
                 }
@@ -693,6 +693,14 @@ namespace AexReader
         //index begins at 1
         private byte[] GetThumbnailData(int imageID, int thumbIndex)
         {
+            bool notImportant = false;
+            return this.GetThumbnailData(imageID, thumbIndex, out notImportant);
+        }
+
+        //index begins at 1
+        private byte[] GetThumbnailData(int imageID, int thumbIndex, out bool isZipped)
+        {
+            isZipped = false;
             var imageRecord = this.ReadImageRecord(imageID);
 
             uint iOffset = 0;
@@ -732,6 +740,8 @@ namespace AexReader
             {
                 throw new Exception();
             }
+
+            isZipped = (Definition.ZIPPED == tbrAEX2.m_nCompressionScheme);
 
             return tbrAEX2.m_pData;
         }

@@ -11,6 +11,7 @@ namespace AexReader.Tests
         public string Name;
         public byte[] Data;
         public bool Zipped;
+        public bool ZippedThumbnails;
         public byte[][] Thumbnails = new byte[3][]; // small, medium, large; null for none
     }
 
@@ -34,18 +35,15 @@ namespace AexReader.Tests
                     byte[] thumb = images[i].Thumbnails[t];
                     if (thumb == null)
                         continue;
+                    if (images[i].ZippedThumbnails)
+                        thumb = Zip(thumb);
                     offsets[i, t] = Here();
                     thumbCount++;
-                    w.Write((uint)thumb.Length + 20); w.Write((uint)(i + 1)); w.Write(1); w.Write(0); w.Write(t); w.Write(thumb);
+                    w.Write((uint)thumb.Length + 20); w.Write((uint)(i + 1)); w.Write(1); w.Write(images[i].ZippedThumbnails ? 1 : 0); w.Write(t); w.Write(thumb);
                 }
                 byte[] payload = images[i].Data;
                 if (images[i].Zipped)
-                {
-                    var zipped = new MemoryStream();
-                    using (var z = new ZLibStream(zipped, CompressionLevel.Optimal))
-                        z.Write(payload);
-                    payload = zipped.ToArray();
-                }
+                    payload = Zip(payload);
                 offsets[i, 3] = Here();
                 w.Write((uint)payload.Length + 12); w.Write(1); w.Write(images[i].Zipped ? 1 : 0); w.Write(images[i].Data.Length); w.Write(payload);
             }
@@ -71,6 +69,14 @@ namespace AexReader.Tests
             file.Write(body.ToArray());
             file.Close();
             return path;
+        }
+
+        static byte[] Zip(byte[] data)
+        {
+            var zipped = new MemoryStream();
+            using (var z = new ZLibStream(zipped, CompressionLevel.Optimal))
+                z.Write(data);
+            return zipped.ToArray();
         }
 
         // A UTF-16 string in a zero-padded field of the given byte count.

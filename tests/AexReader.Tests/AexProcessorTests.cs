@@ -16,6 +16,13 @@ namespace AexReader.Tests
 
         static byte[] B(string text) => Encoding.ASCII.GetBytes(text);
 
+        static byte[] Inflate(byte[] zipped)
+        {
+            var inflated = new MemoryStream();
+            new ZLibStream(new MemoryStream(zipped), CompressionMode.Decompress).CopyTo(inflated);
+            return inflated.ToArray();
+        }
+
         string Archive(bool aex200 = false) => AexFile.Write(Path.Combine(_dir, "a.aex"), aex200,
             new AexImage { Name = @"pics\sunset.bmp", Data = Sunset, Thumbnails = new[] { B("s1"), B("m1"), B("l1") } },
             new AexImage { Name = @"pics\moon.png", Data = Moon, Zipped = true, Thumbnails = new[] { null, B("m2"), B("l2") } });
@@ -86,9 +93,7 @@ namespace AexReader.Tests
 
             Assert.Equal(new[] { ("sunset.bmp", false, Sunset) }, got.Take(1));
             Assert.Equal(("moon.png", true), (got[1].Item1, got[1].Item2));
-            var inflated = new MemoryStream();
-            new ZLibStream(new MemoryStream(got[1].Item3), CompressionMode.Decompress).CopyTo(inflated);
-            Assert.Equal(Moon, inflated.ToArray());
+            Assert.Equal(Moon, Inflate(got[1].Item3));
         }
 
         [Fact]
@@ -97,6 +102,12 @@ namespace AexReader.Tests
             var got = new List<(string, bool, byte[])>();
             AexProcessor.ExtractAllThumbnails(Archive(), (name, zipped, data) => { got.Add((name, zipped, data)); return true; });
             Assert.Equal(new[] { ("sunset.bmp", false, B("l1")), ("moon.png", false, B("l2")) }, got);
+
+            string zipped = AexFile.Write(Path.Combine(_dir, "z.aex"), false,
+                new AexImage { Name = @"pics\moon.png", Data = Moon, ZippedThumbnails = true, Thumbnails = new[] { null, null, B("l2") } });
+            AexProcessor.ExtractAllThumbnails(zipped, (name, isZipped, data) => { got.Add((name, isZipped, data)); return true; });
+            Assert.Equal(("moon.png", true), (got[2].Item1, got[2].Item2));
+            Assert.Equal(B("l2"), Inflate(got[2].Item3));
         }
 
         [Fact]
