@@ -408,11 +408,11 @@ namespace AexReader
                 }
                 if (bRet)
                 {
-                    bool iBinary = false;
-                    bRet = this.ReadHeaders(ref iBinary);
+                    bool bAex2 = false;
+                    bRet = this.ReadHeaders(ref bAex2);
 
                     //not aex file
-                    if (!iBinary)
+                    if (!bAex2)
                     {
                         bRet = false;
                     }
