@@ -190,14 +190,7 @@ namespace AexReader
             int iStartPosition = name.IndexOf('\\');
             int iEndPosition = name.Length;
 
-            bool nook = false;
-
             if (-1 == iStartPosition)
-            {
-                nook = true;
-            }
-
-            if (nook)
             {
                 throw new Exception();
             }
@@ -439,14 +432,7 @@ namespace AexReader
             int iStartPosition = name.IndexOf('\\');
             int iEndPosition = name.LastIndexOf('.');
 
-            bool nook = false;
-
             if (-1 == iStartPosition || -1 == iEndPosition || iEndPosition - iStartPosition < 2)
-            {
-                nook = true;
-            }
-
-            if (nook)
             {
                 throw new Exception();
             }
