@@ -596,8 +596,7 @@ namespace AexReader
         // index begins at 1
         private byte[] GetImageData(int index)
         {
-            bool notImportant = false;
-            return this.GetImageData(index, false, out notImportant);
+            return this.GetImageData(index, false, out _);
         }
 
         private uint GetImagePackagedSize(ImageNameRecordAEX2 record)
@@ -643,7 +642,7 @@ namespace AexReader
             }
 
             byte[] readbytes = new byte[iSize];
-            if (_stream.Read(readbytes, 0, (int)iSize) != (long)iSize)
+            if (_stream.Read(readbytes, 0, (int)iSize) != iSize)
             {
                 throw new Exception();
             }
@@ -662,8 +661,7 @@ namespace AexReader
                 }
                 else
                 {
-                    var uncompressedBytes = DecompressBytes(readbytes, uncompressedSize);
-                    retBytes = uncompressedBytes;
+                    retBytes = DecompressBytes(readbytes, uncompressedSize);
                 }
             }
             else
@@ -679,8 +677,7 @@ namespace AexReader
         //index begins at 1
         private byte[] GetThumbnailData(int imageID, int thumbIndex)
         {
-            bool notImportant = false;
-            return this.GetThumbnailData(imageID, thumbIndex, out notImportant);
+            return this.GetThumbnailData(imageID, thumbIndex, out _);
         }
 
         //index begins at 1
